@@ -202,3 +202,22 @@ public class Client
 		}
 	}
 }
+
+/// <summary>
+/// Starts one Client toward address and updates it every frame.
+/// </summary>
+public class RakNetTest : MonoBehaviour {
+	public string address = "127.0.0.1";
+	Client client;
+
+	void Start () {
+		@global.remoteIPAddress = address;
+		client = new Client();
+		client.Startup();
+		client.Connect();
+	}
+
+	void Update () {
+		client.UpdateNet();
+	}
+}
