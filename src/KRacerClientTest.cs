@@ -16,6 +16,8 @@ public class KRacerClientTest : MonoBehaviour {
 	public string GUID;
 
 	KRGameClient client;
+	// Kept in a field: the client calls it through its native pointer for as long as it lives.
+	roomsCallbackDelegate roomsCallback;
 
 	// debug
 	public string remoteIP = SMServer.Instance().getServerIP("lounge");
@@ -41,7 +43,7 @@ public class KRacerClientTest : MonoBehaviour {
 		StartCoroutine(updateGameServerPacket());
 	}
 	
-	void OnDestory () {
+	void OnDestroy () {
 		if (client != null) {
 			CloseClient ();
 		}
@@ -236,7 +238,7 @@ public class KRacerClientTest : MonoBehaviour {
 		client.SetUserId (userID);
 
 		// The static method is wrapped as a native function pointer for the client to call.
-		roomsCallbackDelegate roomsCallback = new roomsCallbackDelegate(staticCallback);
+		roomsCallback = new roomsCallbackDelegate(staticCallback);
 		IntPtr roomsCallbackPtr = Marshal.GetFunctionPointerForDelegate (roomsCallback);
 		SWIGTYPE_p_f_void__void functionPtr = new SWIGTYPE_p_f_void__void(roomsCallbackPtr, false);
 		client.RegisterCallback (functionPtr);

@@ -70,6 +70,7 @@ public class Rak4test : MonoBehaviour {
 		
 		if (GUILayout.Button("Close"))
 		{
+			myClient.CloseConnection (myClient.GetSystemAddressFromIndex (0), true, 0);
 		}
 		GUILayout.EndArea ();
 	}
