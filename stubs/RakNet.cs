@@ -177,7 +177,8 @@ namespace RakNet {
 		}
 
 		void Add(NetPeer peer, DefaultMessageIDTypes id) => Add(peer, new[] { (byte)id });
-		void Add(NetPeer peer, byte[] data) => received.Enqueue(new Packet { systemAddress = new SystemAddress(new IPEndPoint(peer.Address, peer.Port)), data = data, length = (uint)data.Length });
+		void Add(NetPeer peer, byte[] data) => received.Enqueue(new Packet { systemAddress = AddressOf(peer), data = data, length = (uint)data.Length });
+		static SystemAddress AddressOf(NetPeer peer) => new SystemAddress(new IPEndPoint(peer.Address, peer.Port));
 
 		List<NetPeer> Connected() {
 			List<NetPeer> peers = new List<NetPeer>();
@@ -227,7 +228,7 @@ namespace RakNet {
 
 		public SystemAddress GetSystemAddressFromIndex(uint index) {
 			List<NetPeer> peers = Connected();
-			return index < peers.Count ? new SystemAddress(new IPEndPoint(peers[(int)index].Address, peers[(int)index].Port)) : RakNet.UNASSIGNED_SYSTEM_ADDRESS;
+			return index < peers.Count ? AddressOf(peers[(int)index]) : RakNet.UNASSIGNED_SYSTEM_ADDRESS;
 		}
 
 		public RakNetGUID GetMyGUID() => guid;

@@ -52,18 +52,18 @@ public class LoungeServer {
 		for (Packet p; (p = lobby.Receive()) != null; lobby.DeallocatePacket(p)) {
 			BitStream bs = new BitStream(p.data, p.length, false);
 			bs.Read(out char id);
-			string user = users.FirstOrDefault(u => u.Value == p.systemAddress).Key;
 			switch ((DefaultMessageIDTypes)id) {
 			case DefaultMessageIDTypes.ID_KRACER_GAME_CONNECTION:
-				user = Text(bs);
-				users[user] = p.systemAddress;
-				Print($"user {user} at {p.systemAddress}");
+				string name = Text(bs);
+				users[name] = p.systemAddress;
+				Print($"user {name} at {p.systemAddress}");
 				break;
 			case DefaultMessageIDTypes.ID_ROOMS_EXECUTE_FUNC:
 				Execute(bs);
 				break;
 			case DefaultMessageIDTypes.ID_DISCONNECTION_NOTIFICATION:
 			case DefaultMessageIDTypes.ID_CONNECTION_LOST:
+				string user = users.FirstOrDefault(u => u.Value == p.systemAddress).Key;
 				Print($"{(DefaultMessageIDTypes)id} {user} {p.systemAddress}");
 				if (user == null) break;
 				Leave(user);
@@ -160,12 +160,10 @@ public class LoungeServer {
 			room.ready.Add(user);
 			Print($"{user} is ready in {room.name}");
 			if (!room.members.All(room.ready.Contains)) break;
-			foreach (string member in room.members) {
-				BitStream guid = new BitStream();
-				guid.Write((char)DefaultMessageIDTypes.ID_KRACER_GAME_SERVER_GUID);
-				guid.Write(lobby.GetMyGUID());
-				Send(member, guid);
-			}
+			BitStream guid = new BitStream();
+			guid.Write((char)DefaultMessageIDTypes.ID_KRACER_GAME_SERVER_GUID);
+			guid.Write(lobby.GetMyGUID());
+			foreach (string member in room.members) Send(member, guid);
 			break;
 		case RoomsPluginOperations.RPO_OPEN_NAT:
 			Print($"OpenNAT from {user} toward {Text(bs)}");
