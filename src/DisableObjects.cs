@@ -2,12 +2,14 @@ using UnityEngine;
 
 /// <summary>
 /// Hides every renderer under theObject while something is inside this trigger, and shows them
-/// again when it leaves.
+/// again when the last one leaves.
 /// </summary>
 public class DisableObjects : MonoBehaviour {
 	
 	public GameObject theObject;
 	Renderer[] renders;
+	// How many colliders are inside the trigger now.
+	int inside;
 
 	// Use this for initialization
 	void Start () {
@@ -25,12 +27,14 @@ public class DisableObjects : MonoBehaviour {
 	
 	
 	void OnTriggerEnter() {
+		inside++;
 		foreach(Renderer r in renders ){
 			r.enabled = false;
 		}
 	}
 	
 	void OnTriggerExit() {
+		if (--inside > 0) return;
 		foreach(Renderer r in renders ){
 			r.enabled = true;
 		}
