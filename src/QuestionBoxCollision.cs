@@ -41,7 +41,7 @@ public class QuestionBoxCollision : MonoBehaviour {
 			eA.transform.position = position;
 
 			//answersBox하나를 펼쳐놓고 각 답마다 90도씩 회전시켜준다.	
-			eA.transform.RotateAround(transform.position, Vector3.up, transform.rotation.y*Mathf.Rad2Deg+arrangeAngle);
+			eA.transform.RotateAround(transform.position, Vector3.up, transform.eulerAngles.y+arrangeAngle);
 			arrangeAngle += 90.0f;
 		}		
 		Destroy(this.gameObject);

@@ -113,6 +113,14 @@ namespace UnityEngine {
 	public class Transform : Component {
 		public Vector3 position;
 		public Quaternion rotation = new Quaternion { w = 1 };
+		// Degrees from 0 to 360, in Unity's order: z, then x, then y.
+		public Vector3 eulerAngles {
+			get {
+				Quaternion q = rotation;
+				Func<double, float> deg = r => (float)((r * Mathf.Rad2Deg + 360) % 360);
+				return new Vector3(deg(Math.Asin(Math.Clamp(2 * (q.w * q.x - q.y * q.z), -1, 1))), deg(Math.Atan2(2 * (q.w * q.y + q.x * q.z), 1 - 2 * (q.x * q.x + q.y * q.y))), deg(Math.Atan2(2 * (q.w * q.z + q.x * q.y), 1 - 2 * (q.x * q.x + q.z * q.z))));
+			}
+		}
 		internal readonly List<Transform> children = new List<Transform>();
 		Transform parentTransform;
 
