@@ -23,6 +23,10 @@ public class Rak4test : MonoBehaviour {
 		// The arguments allow at most one connection on one socket descriptor.
 		myClient.Startup(1, scktDist, 1);
 	}
+
+	void OnDestroy () {
+		RakPeerInterface.DestroyInstance(myClient);
+	}
 	
 	void OnGUI () {
 		GUI.Box (new Rect (25, 25, Screen.width - 50, Screen.height - 50), string.Empty );
