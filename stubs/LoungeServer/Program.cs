@@ -1,4 +1,4 @@
-// Plain stand-in for the game's servers: the connection testers' target on port 1234, and the lobby on port 50581 as PLAN's lobby wire says.
+// Plain stand-in for the game's servers: the connection testers' target on port 1234, and the lobby on port 50581.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
