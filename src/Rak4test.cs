@@ -14,14 +14,14 @@ public class Rak4test : MonoBehaviour {
 	public static string conResultStr = string.Empty;
 	
 	private RakPeerInterface myClient;
-	private SocketDescriptor scktDist;
+	private SocketDescriptor socketDescriptor;
 	
 	// Use this for initialization
 	void Awake () {
 		myClient = RakPeerInterface.GetInstance();
-		scktDist = new SocketDescriptor();
+		socketDescriptor = new SocketDescriptor();
 		// The arguments allow at most one connection on one socket descriptor.
-		myClient.Startup(1, scktDist, 1);
+		myClient.Startup(1, socketDescriptor, 1);
 	}
 
 	void OnDestroy () {
