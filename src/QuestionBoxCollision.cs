@@ -28,20 +28,20 @@ public class QuestionBoxCollision : MonoBehaviour {
 		
 		for ( int i=0; i < AnswerBox.Length; i ++ ) {
 			
-			GameObject eA = Instantiate(AnswerBox[i], transform.position, transform.rotation) as GameObject;
+			GameObject answer = Instantiate(AnswerBox[i], transform.position, transform.rotation) as GameObject;
 			if (randVal == i) {
-				eA.SendMessage("setCurrectAnswer");
+				answer.SendMessage("setCurrectAnswer");
 			}
-			eA.transform.parent = AnswerBoxRoot.transform;			
+			answer.transform.parent = AnswerBoxRoot.transform;			
 			
-			Vector3 position = eA.transform.position;
+			Vector3 position = answer.transform.position;
 			// Each box is pushed AnswerBoxSpownRadius along x, then rotated about this box by a
 			// further 90 degrees each, so four boxes form a ring.
 			position.x += AnswerBoxSpownRadius;
-			eA.transform.position = position;
+			answer.transform.position = position;
 
 			//answersBox하나를 펼쳐놓고 각 답마다 90도씩 회전시켜준다.	
-			eA.transform.RotateAround(transform.position, Vector3.up, transform.eulerAngles.y+arrangeAngle);
+			answer.transform.RotateAround(transform.position, Vector3.up, transform.eulerAngles.y+arrangeAngle);
 			arrangeAngle += 90.0f;
 		}		
 		Destroy(this.gameObject);
