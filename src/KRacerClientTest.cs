@@ -74,7 +74,7 @@ public class KRacerClientTest : MonoBehaviour {
 		
 		BitStream bs = new BitStream (bitStreamPtr, false);
 		RakString str = new RakString ();
-		bool isSuccess = bs.ReadCompressed (str);
+		bs.ReadCompressed (str);
 		
 		SMDebug.Log (str.C_String ());
 	}
@@ -130,7 +130,7 @@ public class KRacerClientTest : MonoBehaviour {
 					if (broadcastStr.Length > 1 && int.TryParse(broadcastStr[1], out hopCount) && hopCount < 10) {
 						RakString senderId = new RakString();
 						bs.Read (senderId);
-						// boradcast
+						// broadcast
 						if (senderId.GetLength() > 0) {
 							SendMsg (senderId.ToString(), rtrStr);
 						} else {
@@ -148,9 +148,7 @@ public class KRacerClientTest : MonoBehaviour {
 				
 				RakString notify = new RakString();
 				bs.Read (notify);
-				string outRtrStr = notify.ToString();
-				
-				SMDebug.Log ("RPN_CHAT_NOTIFICATION: " + outRtrStr);
+				SMDebug.Log ("RPN_CHAT_NOTIFICATION: " + notify.ToString());
 				
 				break;
 			case RoomsPluginOperations.RPO_UPDATE_TIRE_STATUS:
@@ -205,12 +203,12 @@ public class KRacerClientTest : MonoBehaviour {
 	private string ConvertCToCSharpString (BitStream bs) {
 		string outStr;
 		byte[] shortByte = new byte[2];
-		ushort swapChar;
+		byte swapByte;
 		bs.Read (shortByte, 2);
 		
-		swapChar = shortByte[0];
+		swapByte = shortByte[0];
 		shortByte[0] = shortByte[1];
-		shortByte[1] = (byte)swapChar;
+		shortByte[1] = swapByte;
 		
 		ushort length = BitConverter.ToUInt16 (shortByte, 0);
 		byte[] bytes = new byte[length];
